@@ -6,20 +6,15 @@ using System.Runtime.InteropServices.WindowsRuntime;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Windows.Data.Json;
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Devices.Enumeration;
 using Windows.Devices.HumanInterfaceDevice;
 using Windows.Devices.SerialCommunication;
 using Windows.Foundation;
-using Windows.Networking;
-using Windows.Networking.Sockets;
 using Windows.Storage;
 using Windows.Storage.Streams;
-using Windows.System.Threading;
 using Windows.UI.Core;
-using Windows.UI.Xaml;
 
 namespace GardaTia
 {
@@ -454,6 +449,14 @@ namespace GardaTia
             }
         }
 
+
+        static public void stopWatchingBT()
+        {
+            if (!_btWatchStarted) return;
+            BLEDeviceWatcher.Stop();
+            if (GATTServiceWatcher != null) GATTServiceWatcher.Stop();
+            _btWatchStarted = false;
+        }
 
         #endregion
 
@@ -1245,7 +1248,7 @@ namespace GardaTia
             {
                 byte[] response = new byte[0];
                 byte[] package = new byte[] { 35 };
-                ZALNORIA_SpectrumPro.SharedController.device_sendMacDataCommand(118, package, null, false, ref response);
+                ZALNORIA_Device.SharedController.device_sendMacDataCommand(118, package, null, false, ref response);
                 if (response == null || response.Length == 0) return appVersion;
                 if (response.Length > 60 && response[0] == 6)
                 {

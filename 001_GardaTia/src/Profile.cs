@@ -1681,7 +1681,7 @@ namespace GardaTia
         "MiniSmartII_parse_UWP", "MiniSmartII_device_UWP", "MiniSmartII_emv_UWP", "MiniSmartII_icc_UWP", "MiniSmartII_config_UWP",
         "Augusta_parse_UWP", "Augusta_device_UWP", "Augusta_emv_UWP", "Augusta_icc_UWP", "Augusta_config_UWP", "Augusta_msr_UWP",
         "Augusta_KB_parse_UWP", "Augusta_KB_device_UWP", "Augusta_KB_pin_UWP", "Augusta_KB_emv_UWP", "Augusta_KB_icc_UWP", "Augusta_KB_config_UWP", "Augusta_KB_msr_UWP", "Augusta_KB_ctls_UWP", "Augusta_KB_lcd_UWP",
-        "KioskIII_parse_UWP", "KioskIII_device_UWP", "KioskIII_config_UWP", "KioskIII_msr_UWP",
+        "KioskIII_parse_UWP", "KioskIII_device_UWP", "KioskIII_config_UWP", "KioskIII_msr_UWP", "KioskIII_ctls_UWP",
         "CM100_parse_UWP", "CM100_device_UWP", "CM100_ctls_UWP",
         "Vendi_parse_UWP", "Vendi_device_UWP", "Vendi_config_UWP", "Vendi_msr_UWP", "Vendi_ctls_UWP",
         "L100_parse_UWP", "L100_device_UWP", "L100_pin_UWP", "L100_config_UWP", "L100_lcd_UWP",

@@ -192,19 +192,11 @@ namespace GardaTia
 
                     if (dll != null)
                     {
-                        char[] sep = { '_' };
-                        // The type name uses the last underscore part for three-part names and the
-                        // second part otherwise: "A_B_C" gives "A_B_C.MilaRex_C" and "A_B" gives
+                        // The type is named as executeDLL looks it up: "A_B_UWP" gives
                         // "A_B.MilaRex_B".
-                        String[] a = d.Split(sep);
+                        String t = d.Substring(0, d.LastIndexOf('_'));
 
-                        int i = 0;
-                        if (a.Length == 3)
-                        {
-                            i = 1;
-                        }
-
-                        MethodInfo m = dll.GetType(d + ".MilaRex_" + a[1 + i]).GetMethod("DLL_Version");
+                        MethodInfo m = dll.GetType(t + ".MilaRex_" + t.Substring(t.LastIndexOf('_') + 1)).GetMethod("DLL_Version");
 
                         Object[] parameters = new Object[] { };
                         string result = (string)m.Invoke(null, parameters);

@@ -42,7 +42,7 @@ namespace KioskIII_ctls
             }
 
             RETURN_CODE rt = GardaTia.MilaRexComm.sendCommand(req, ref rsp, true);
-            if (rt != RETURN_CODE.SUCCESS)
+            if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 return rt;
             }
@@ -84,7 +84,7 @@ namespace KioskIII_ctls
             }
 
             RETURN_CODE rt = GardaTia.MilaRexComm.sendCommand(req, ref rsp, true);
-            if (rt != RETURN_CODE.SUCCESS)
+            if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 return rt;
             }
@@ -114,7 +114,7 @@ namespace KioskIII_ctls
             }
 
             RETURN_CODE rt = GardaTia.MilaRexComm.sendCommand(req, ref rsp, true);
-            if (rt != RETURN_CODE.SUCCESS)
+            if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 return rt;
             }
@@ -138,7 +138,7 @@ namespace KioskIII_ctls
 			// Removes each AID in turn and returns only the last removal's code; an earlier
 			// failure is overwritten. An empty list returns the list call's SUCCESS.
 			RETURN_CODE rt = GardaTia.ZALNORIA_Device.SharedController.ctls_retrieveAIDList(ref response);
-			if (rt != RETURN_CODE.SUCCESS)
+			if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
 			{
 				return rt;
 			}
@@ -162,7 +162,7 @@ namespace KioskIII_ctls
             }
 
             RETURN_CODE rt = GardaTia.MilaRexComm.sendCommand(req, ref rsp, true, 6000);
-            if (rt != RETURN_CODE.SUCCESS)
+            if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 return rt;
             }
@@ -191,7 +191,7 @@ namespace KioskIII_ctls
                         // group.
                         if (Group.TryGetValue("unencrypted", out UnEncrypted))
                         {
-                            GardaTia.ZALNORIA_Device.sendCallback(DeviceState.CONFIGURATION_GROUP_DATA, GardaTia.Common.encodeTags(UnEncrypted), null, null, RETURN_CODE.SUCCESS);
+                            GardaTia.ZALNORIA_Device.sendCallback(DeviceState.ConfigurationGroup, GardaTia.Common.encodeTags(UnEncrypted), null, null, RETURN_CODE.RETURN_CODE_DO_SUCCESS);
                         }
                     }
                 }
@@ -211,7 +211,7 @@ namespace KioskIII_ctls
 			}
 
             RETURN_CODE rt = GardaTia.MilaRexComm.sendCommand(req, ref rsp, true);
-			if (rt != RETURN_CODE.SUCCESS)
+			if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
 			{
 				return rt;
 			}
@@ -294,7 +294,7 @@ namespace KioskIII_ctls
 			}
 
             RETURN_CODE rt = GardaTia.MilaRexComm.sendCommand(req, ref rsp, true, 5000);
-            if (rt != RETURN_CODE.SUCCESS)
+            if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
 			{
 				return rt;
 			}
@@ -333,7 +333,7 @@ namespace KioskIII_ctls
 			}
 
             RETURN_CODE rt = GardaTia.MilaRexComm.sendCommand(req, ref rsp, true, 5000);
-			if (rt != RETURN_CODE.SUCCESS)
+			if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
 			{
 				return rt;
 			}
@@ -379,7 +379,7 @@ namespace KioskIII_ctls
             }
 
             RETURN_CODE rt = GardaTia.MilaRexComm.sendCommand(req, ref rsp, true);
-            if (rt != RETURN_CODE.SUCCESS)
+            if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 return rt;
             }
@@ -424,7 +424,7 @@ namespace KioskIII_ctls
 			}
 
             RETURN_CODE rt = GardaTia.MilaRexComm.sendCommand(req, ref rsp, true);
-			if (rt != RETURN_CODE.SUCCESS)
+			if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
 			{
 				return rt;
 			}
@@ -466,7 +466,7 @@ namespace KioskIII_ctls
             }
 
             RETURN_CODE rt = GardaTia.MilaRexComm.sendCommand(req, ref rsp, true);
-            if (rt != RETURN_CODE.SUCCESS)
+            if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 return rt;
             }
@@ -537,7 +537,7 @@ namespace KioskIII_ctls
             }
 
             RETURN_CODE rt = GardaTia.MilaRexComm.sendCommand(req, ref rsp, true);
-            if (rt != RETURN_CODE.SUCCESS)
+            if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 return rt;
             }
@@ -575,7 +575,7 @@ namespace KioskIII_ctls
 			}
 
             RETURN_CODE rt = GardaTia.MilaRexComm.sendCommand(req, ref rsp, true);
-			if (rt != RETURN_CODE.SUCCESS)
+			if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
 			{
 				return rt;
 			}
@@ -623,7 +623,7 @@ namespace KioskIII_ctls
 			}
 
             RETURN_CODE rt = GardaTia.MilaRexComm.sendCommand(req, ref rsp, true);
-			if (rt != RETURN_CODE.SUCCESS)
+			if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
 			{
 				return rt;
 			}
@@ -647,7 +647,7 @@ namespace KioskIII_ctls
         {
 			byte[] _keys = null;
 			RETURN_CODE rt = MilaRex_ctls.ctls_retrieveCAPKRIDList(ref _keys);
-			if (rt != RETURN_CODE.SUCCESS)
+			if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
 			{
 				return rt;
 			}
@@ -663,7 +663,7 @@ namespace KioskIII_ctls
 				// Waits 700 ms before each index query, giving the reader time between commands.
 				GardaTia.Common.pause(700);
 				rt = ctls_retrieveCAPKRIDIndexes(key,ref indexes);
-				if (rt != RETURN_CODE.SUCCESS)
+				if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
 				{
 					return rt;
 				}
@@ -685,7 +685,7 @@ namespace KioskIII_ctls
 				keys[i] = key1[i];
 			}
 
-			return RETURN_CODE.SUCCESS;
+			return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
         }
 
 		public static RETURN_CODE ctls_removeConfigurationGroup(int group)
@@ -702,7 +702,7 @@ namespace KioskIII_ctls
             }
 
             RETURN_CODE rt = GardaTia.MilaRexComm.sendCommand(req, ref rsp, true);
-            if (rt != RETURN_CODE.SUCCESS)
+            if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 return rt;
             }
@@ -732,7 +732,7 @@ namespace KioskIII_ctls
 			}
 
             RETURN_CODE rt = GardaTia.MilaRexComm.sendCommand(req, ref rsp, true);
-			if (rt != RETURN_CODE.SUCCESS)
+			if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
 			{
 				return rt;
 			}
@@ -764,7 +764,7 @@ namespace KioskIII_ctls
             }
 
             RETURN_CODE rt = GardaTia.MilaRexComm.sendCommand(req, ref rsp, true);
-            if (rt != RETURN_CODE.SUCCESS)
+            if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 return rt;
             }
@@ -795,7 +795,7 @@ namespace KioskIII_ctls
 			}
 
             RETURN_CODE rt = GardaTia.MilaRexComm.sendCommand(req, ref rsp, true);
-			if (rt != RETURN_CODE.SUCCESS)
+			if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
 			{
 				return rt;
 			}
@@ -895,7 +895,7 @@ namespace KioskIII_ctls
 			req = GardaTia.Common.grsiP2Command(0x02,0x40, 
 				GardaTia.Common.getByteArray(timeout.ToString("X2")+
 				GardaTia.Common.getHexStringFromBytes(GardaTia.Common.encodeTags(_tags))));
-            RETURN_CODE rt = RETURN_CODE.SUCCESS;
+            RETURN_CODE rt = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
 			if (req.Length < 2)
 			{
 				return RETURN_CODE.STRUCTURED_PACKET_SIZE_ERROR;
@@ -905,7 +905,7 @@ namespace KioskIII_ctls
 			// immediate reply, and the transaction result arrives later through the listener.
 			if (rt == RETURN_CODE.TIMEOUT_WAITING_FOR_RESPONSE)
 			{
-				rt = RETURN_CODE.SUCCESS;
+				rt = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
 			}
 			else
 			{
@@ -920,7 +920,7 @@ namespace KioskIII_ctls
 					}
 				}
 			}
-			if (rt != RETURN_CODE.SUCCESS)
+			if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
 			{
 				return rt;
 			}
@@ -946,7 +946,7 @@ namespace KioskIII_ctls
                 return RETURN_CODE.STRUCTURED_PACKET_SIZE_ERROR;
             }
             RETURN_CODE rt = GardaTia.MilaRexComm.sendCommand(req, ref rsp, waitForLightedResponse);
-            GardaTia.ZALNORIA_Device.sendCallback(DeviceState.TRANSACTION_CANCELLED, null, null, null, RETURN_CODE.SUCCESS);
+            GardaTia.ZALNORIA_Device.sendCallback(DeviceState.TransactionCancelled, null, null, null, RETURN_CODE.RETURN_CODE_DO_SUCCESS);
             GardaTia.Profile.resumeListen();
             return rt;
         }

@@ -23,13 +23,13 @@ namespace L100_pin
             if (commandData.Length < 2)
                 return RETURN_CODE.BUFFER_ERROR;
             RETURN_CODE code = MilaRexComm.sendCommand(commandData, ref responseData, true);
-            if (code != RETURN_CODE.SUCCESS)
+            if (code != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 return code;
             // The flag is raised before the reply is checked. A reply of a single zero byte keeps
             // it raised, and any other non-ACK reply clears it again.
             ZALNORIA_Device.pinpadEvent = true;
             if ((responseData.Length == 1) && (responseData[0] == 0))
-                return RETURN_CODE.SUCCESS;
+                return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             if (responseData[0] != 6)
             {
                 ZALNORIA_Device.pinpadEvent = false;
@@ -62,7 +62,7 @@ namespace L100_pin
             if (commandData.Length < 2)
                 return RETURN_CODE.BUFFER_ERROR;
             RETURN_CODE code = MilaRexComm.sendCommand(commandData, ref responseData, true);
-            if (code != RETURN_CODE.SUCCESS)
+            if (code != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 return code;
             if (responseData[0] != 6)
             {
@@ -108,7 +108,7 @@ namespace L100_pin
             if (commandData.Length < 2)
                 return RETURN_CODE.BUFFER_ERROR;
             RETURN_CODE code = MilaRexComm.sendCommand(commandData, ref responseData, true);
-            if (code != RETURN_CODE.SUCCESS)
+            if (code != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 return code;
             if (responseData[0] != 6)
             {
@@ -129,7 +129,7 @@ namespace L100_pin
             if (commandData.Length < 2)
                 return RETURN_CODE.BUFFER_ERROR;
             RETURN_CODE code = MilaRexComm.sendCommand(commandData, ref responseData, true);
-            if (code != RETURN_CODE.SUCCESS)
+            if (code != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 return code;
             if (responseData[0] != 6)
             {
@@ -155,7 +155,7 @@ namespace L100_pin
             if (commandData.Length < 2)
                 return RETURN_CODE.BUFFER_ERROR;
             RETURN_CODE code = MilaRexComm.sendCommand(commandData, ref responseData, true);
-            if (code != RETURN_CODE.SUCCESS)
+            if (code != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 return code;
             if (responseData[0] != 6)
             {
@@ -188,10 +188,10 @@ namespace L100_pin
             // A preparatory command is sent first. If it fails, the beep command itself is never
             // sent.
             RETURN_CODE code = MilaRexComm.sendCommand(new byte[] { 0x75, 70, 1, 1, 1 }, ref responseData, true);
-            if (code != RETURN_CODE.SUCCESS)
+            if (code != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 return code;
             code = MilaRexComm.sendCommand(commandData, ref responseData, true);
-            if (code != RETURN_CODE.SUCCESS)
+            if (code != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 return code;
             if (responseData[0] != 6)
             {
@@ -217,9 +217,9 @@ namespace L100_pin
                 return RETURN_CODE.BUFFER_ERROR;
             // The send result only decides whether the event flag is raised. This method returns
             // SUCCESS in every case past the buffer check.
-            if (MilaRexComm.sendCommand(commandData, ref responseData, true, timeout) == RETURN_CODE.SUCCESS)
+            if (MilaRexComm.sendCommand(commandData, ref responseData, true, timeout) == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 ZALNORIA_Device.pinpadEvent = true;
-            return RETURN_CODE.SUCCESS;
+            return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
         }
 
         public static RETURN_CODE pin_promptForAmountInput(int messageID, int languageID, int minLen, int maxLen, int timeout)
@@ -246,7 +246,7 @@ namespace L100_pin
             if (commandData.Length < 2)
                 return RETURN_CODE.BUFFER_ERROR;
             RETURN_CODE code = MilaRexComm.sendCommand(commandData, ref responseData, true);
-            if (code != RETURN_CODE.SUCCESS)
+            if (code != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 return code;
             if (responseData[0] != 6)
             {
