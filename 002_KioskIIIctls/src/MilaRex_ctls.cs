@@ -154,7 +154,7 @@ namespace KioskIII_ctls
             byte[] rsp = new byte[1] { 0x00 };
             byte[] req = new byte[1] { 0x00 };
             // Turns off any wait for extra data before a request that can take up to 6000 ms.
-            GardaTia.MilaRexComm.waitForAdditionalData(false);
+            GardaTia.MilaRexComm.cancelWaitForAdditionalData();
             req = GardaTia.Common.grsiP2Command(0x03, 0x07);
             if (req.Length < 2)
             {
