@@ -72,6 +72,16 @@ namespace Tests
         }
 
         /// <summary>
+        /// Waits until the listener that a command started is reading, so that a cancel reaches it.
+        /// </summary>
+        public static void listening()
+        {
+            MilaRexComm comm = Profile.getComm(ZALNORIA_Device.getDeviceType(), ZALNORIA_Device.getConnectionType());
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!comm.isListeningForEMV() && watch.ElapsedMilliseconds < 5000) Thread.Sleep(20);
+        }
+
+        /// <summary>
         /// The data of an IDG frame: after the 14-byte header, before the CRC.
         /// </summary>
         public static byte[] idgData(byte[] frame)
