@@ -1,8 +1,6 @@
 // Stand-in for Windows.Devices.HumanInterfaceDevice and Windows.Devices.SerialCommunication: a HID
 // connection and a serial port to a stand-in reader, carrying the bytes both ways.
 using System;
-using System.Threading;
-using System.Threading.Tasks;
 using Stubs;
 using Windows.Devices.Enumeration;
 using Windows.Foundation;
@@ -170,7 +168,7 @@ namespace Windows.Devices.SerialCommunication
         /// </summary>
         IAsyncOperation<IBuffer> IInputStream.ReadAsync(IBuffer buffer, uint count, InputStreamOptions options)
         {
-            return new AsyncOperation<IBuffer>(Task.Run(() => (IBuffer)new ByteBuffer(reader.serialRead(this, (int)count))));
+            return new AsyncOperation<IBuffer>(new ByteBuffer(reader.serialRead(this, (int)count)));
         }
 
         IAsyncOperation<uint> IOutputStream.WriteAsync(IBuffer buffer)

@@ -26,13 +26,9 @@ namespace Windows.Foundation
     {
         readonly Task<TResult> task;
 
-        internal AsyncOperation(Task<TResult> task)
+        internal AsyncOperation(TResult result)
         {
-            this.task = task;
-        }
-
-        internal AsyncOperation(TResult result) : this(Task.FromResult(result))
-        {
+            task = Task.FromResult(result);
         }
 
         public Task<TResult> AsTask()

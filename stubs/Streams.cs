@@ -2,7 +2,6 @@
 // serial port streams of the stand-in reader.
 using System;
 using System.Collections.Generic;
-using System.Threading.Tasks;
 using Windows.Foundation;
 
 namespace Windows.Storage.Streams
@@ -68,12 +67,9 @@ namespace Windows.Storage.Streams
         /// </summary>
         public IAsyncOperation<uint> LoadAsync(uint count)
         {
-            return new AsyncOperation<uint>(stream.ReadAsync(null, count, InputStreamOptions).AsTask().ContinueWith(read =>
-            {
-                byte[] bytes = ((ByteBuffer)read.Result).bytes;
-                foreach (byte b in bytes) loaded.Enqueue(b);
-                return (uint)bytes.Length;
-            }));
+            byte[] bytes = ((ByteBuffer)stream.ReadAsync(null, count, InputStreamOptions).AsTask().Result).bytes;
+            foreach (byte b in bytes) loaded.Enqueue(b);
+            return new AsyncOperation<uint>((uint)bytes.Length);
         }
 
         public void ReadBytes(byte[] value)
