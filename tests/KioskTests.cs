@@ -109,6 +109,11 @@ namespace Tests
             Assert.Equal(3, reader.frames.Count);
             assertFrame(reader.frames[1], 0x04, 0x04, "9F0607A0000000031010");
             assertFrame(reader.frames[2], 0x04, 0x04, "9F0605A000000025");
+
+            reader.answer = null;
+            reader.frames.Clear();
+            Assert.Equal(RETURN_CODE.RETURN_CODE_DO_SUCCESS, sdk.ctls_removeAllApplicationData());
+            assertFrame(reader.frames.Single(), 0x03, 0x05, "");
         }
 
         [Fact]

@@ -138,7 +138,7 @@ namespace KioskIII_ctls
 			// Removes each AID in turn and returns only the last removal's code; an earlier
 			// failure is overwritten. An empty list returns the list call's SUCCESS.
 			RETURN_CODE rt = GardaTia.ZALNORIA_Device.SharedController.ctls_retrieveAIDList(ref response);
-			if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+			if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS || response == null)
 			{
 				return rt;
 			}
