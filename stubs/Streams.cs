@@ -63,13 +63,19 @@ namespace Windows.Storage.Streams
         }
 
         /// <summary>
-        /// Reads what the stream has, at most count bytes; the number loaded, 0 when none came.
+        /// Reads at most count bytes: with Partial, what the stream has (0 when none came); else it
+        /// waits until all count bytes have come.
         /// </summary>
         public IAsyncOperation<uint> LoadAsync(uint count)
         {
-            byte[] bytes = ((ByteBuffer)stream.ReadAsync(null, count, InputStreamOptions).AsTask().Result).bytes;
-            foreach (byte b in bytes) loaded.Enqueue(b);
-            return new AsyncOperation<uint>((uint)bytes.Length);
+            uint total = 0;
+            do
+            {
+                byte[] bytes = ((ByteBuffer)stream.ReadAsync(null, count - total, InputStreamOptions).AsTask().Result).bytes;
+                foreach (byte b in bytes) loaded.Enqueue(b);
+                total += (uint)bytes.Length;
+            } while ((InputStreamOptions & InputStreamOptions.Partial) == 0 && total < count);
+            return new AsyncOperation<uint>(total);
         }
 
         public void ReadBytes(byte[] value)

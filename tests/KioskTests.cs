@@ -87,7 +87,7 @@ namespace Tests
         public void applicationData()
         {
             StandInReader reader = new Sdk().connect(Sdk.kiosk());
-            string list = "FFE401019F0607A0000000031010" + "FFE401099F0607A0000000041010" + "FFE401029F0605A000000025";
+            string list = "FFE401019F0607A0000000031010" + "FFE401099F0607A0000000041010" + "FFE4010A9F0605A000000099" + "FFE401029F0605A000000025";
             reader.answer = frame => reply(frame, 0x03, 0x05, list);
 
             Assert.Equal(RETURN_CODE.RETURN_CODE_DO_SUCCESS, sdk.ctls_setApplicationData(Sdk.hex("9F0607A00000000310105F2A020840")));
@@ -203,6 +203,9 @@ namespace Tests
             assertFrame(reader.frames[1], 0x05, 0x01, "");
             Assert.Contains(DeviceState.TransactionCancelled, events.states());
             Assert.Equal(RETURN_CODE.RETURN_CODE_DO_SUCCESS, sdk.ctls_retrieveTerminalData(ref tlv));
+
+            Assert.Equal(RETURN_CODE.RETURN_CODE_DO_SUCCESS, sdk.ctls_startTransaction(0.29, 0, 2, 0, 30, null, false));
+            Assert.Contains("9F0206000000000029", Convert.ToHexString(Sdk.idgData(reader.frames.Last())));
         }
 
         [Fact]

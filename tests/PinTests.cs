@@ -106,6 +106,7 @@ namespace Tests
         {
             Sdk events = new Sdk();
             StandInReader reader = events.connect(Sdk.l100());
+            Common.mutexEnabled = true;
             Assert.Equal(RETURN_CODE.RETURN_CODE_DO_SUCCESS, sdk.pin_getEncryptedPIN(1, "4111111111111111", "PIN", 30));
             Sdk.listening();
 
@@ -127,6 +128,13 @@ namespace Tests
             reader.send(StandInReader.ngaFrame(Sdk.hex("06001200")));
             events.waitFor(DeviceState.TransactionCancelled);
             Assert.DoesNotContain(DeviceState.DeviceTimeout, events.states());
+            Assert.True(Sdk.endsSoon(() => sdk.pin_cancelPINEntry()));
+
+            MilaRexComm comm = Profile.getComm(ZALNORIA_DEVICE_Types.ZALNORIA_DEVICE_L100, DEVICE_INTERFACE_Types.DEVICE_INTERFACE_USB);
+            RETURN_CODE inserted = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
+            byte[] response = null;
+            Assert.True(Sdk.endsSoon(() => inserted = comm.insertCommand(Sdk.hex("754609"), ref response, true)));
+            Assert.Equal(RETURN_CODE.RETURN_CODE_FAILED, inserted);
         }
 
         [Fact]

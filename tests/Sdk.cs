@@ -82,6 +82,16 @@ namespace Tests
         }
 
         /// <summary>
+        /// Runs the action on a thread of its own; false when it has not ended within five seconds.
+        /// </summary>
+        public static bool endsSoon(Action action)
+        {
+            Thread thread = new Thread(() => action()) { IsBackground = true };
+            thread.Start();
+            return thread.Join(5000);
+        }
+
+        /// <summary>
         /// The data of an IDG frame: after the 14-byte header, before the CRC.
         /// </summary>
         public static byte[] idgData(byte[] frame)

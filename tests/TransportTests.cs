@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading;
 using GardaTia;
 using Stubs;
 using Windows.Devices.SerialCommunication;
@@ -36,6 +38,34 @@ namespace Tests
             Assert.Equal(new byte[] { 0x03, 0x02 }, reader.frames[0].Skip(10).Take(2));
             Assert.Equal(19200u, reader.port.BaudRate);
             Assert.Equal((SerialParity.None, (ushort)8, SerialStopBitCount.One, SerialHandshake.None), (reader.port.Parity, reader.port.DataBits, reader.port.StopBits, reader.port.Handshake));
+        }
+
+        [Fact]
+        public void serialPinPadFramesInPiecesOrTogether()
+        {
+            Sdk events = new Sdk();
+            StandInReader reader = StandInReader.serial("COM4", ReaderProtocol.NGA);
+            reader.attach();
+            Profile.initializeDevice(ZALNORIA_DEVICE_Types.ZALNORIA_DEVICE_L100, DEVICE_INTERFACE_Types.DEVICE_INTERFACE_SERIAL, DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_NGA);
+            Profile.getComm(ZALNORIA_DEVICE_Types.ZALNORIA_DEVICE_L100, DEVICE_INTERFACE_Types.DEVICE_INTERFACE_SERIAL).setCOM(4);
+            reader.answer = frame => StandInReader.ngaFrame(new byte[] { 0x06 }).Take(4).ToArray();
+            Assert.Equal((RETURN_CODE)0x0003, sdk.pin_getEncryptedPIN(1, "4111111111111111", "PIN", 30));
+
+            reader.answer = null;
+            Assert.Equal(RETURN_CODE.RETURN_CODE_DO_SUCCESS, sdk.pin_getEncryptedPIN(1, "4111111111111111", "PIN", 30));
+            string key = Convert.ToHexString(StandInReader.ngaFrame(Sdk.hex("00570050")));
+            void keypresses(int count, params string[] data)
+            {
+                foreach (string piece in data) reader.send(Sdk.hex(piece));
+                Stopwatch watch = Stopwatch.StartNew();
+                while (events.states().Count(s => s == DeviceState.PINpadKeypress) < count && watch.ElapsedMilliseconds < 5000) Thread.Sleep(20);
+                Assert.Equal(count, events.states().Count(s => s == DeviceState.PINpadKeypress));
+            }
+            keypresses(2, key + key);
+            keypresses(3, key + "0002");
+            keypresses(4, key);
+            keypresses(5, key + "02", "021400");
+            keypresses(6, key);
         }
 
         [Fact]
@@ -117,6 +147,13 @@ namespace Tests
             byte[] sent = new byte[calls[2].dataSize];
             Marshal.Copy(calls[2].data, sent, 0, sent.Length);
             Assert.Equal(reader.frames[0], sent);
+
+            reader.attach();
+            GC.Collect();
+            long pinned = GC.GetGCMemoryInfo().PinnedObjectsCount;
+            for (int i = 0; i < 20; i++) sdk.ctls_retrieveTerminalData(ref tlv);
+            GC.Collect();
+            Assert.InRange(GC.GetGCMemoryInfo().PinnedObjectsCount, 0, pinned + 10);
             GC.KeepAlive(callback);
         }
     }

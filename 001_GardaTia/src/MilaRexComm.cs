@@ -761,7 +761,7 @@ namespace GardaTia
         static private uint sendOutputReportSync(HidOutputReport outputReport)
         {
             uint outputReportSent = 0;
-            Task task = new Task(async () =>
+            Task task = Task.Run(async () =>
             {
                 try
                 {
@@ -772,7 +772,7 @@ namespace GardaTia
                     outputReportSent = 1;
                 }
             });
-            task.RunSynchronously();
+            task.Wait();
             return outputReportSent;
         }
 
@@ -1205,7 +1205,7 @@ namespace GardaTia
         static private byte[] readDataViaSerialPort(IInputStream inputStream)
         {
             DataReader reader = new DataReader(inputStream);
-            reader.InputStreamOptions = InputStreamOptions.ReadAhead;
+            reader.InputStreamOptions = InputStreamOptions.Partial;
             Task<uint> loadResult = reader.LoadAsync(1024).AsTask();
             loadResult.Wait();
             byte[] data = new byte[loadResult.Result];
@@ -1543,6 +1543,11 @@ namespace GardaTia
                         byte[] more = new byte[1000];
                         int moreLength = (int)serial_Read(ref more, 1500);
                         if (moreLength > 0) appendData(ref received, ref rc, more, moreLength);
+                        else
+                        {
+                            received = createNAKResponse();
+                            rc = 9;
+                        }
                     }
                 }
 
@@ -1611,9 +1616,12 @@ namespace GardaTia
                     }
                     catch (Exception)
                     {
+                        if (Common.mutexEnabled) Common.mutex.ReleaseMutex();
                         _noResponse = false;
+                        rc = 1;
                     }
                     _noResponse = false;
+                    if (rc != 0) return RETURN_CODE.RETURN_CODE_FAILED;
                     return finishCommand();
                 }
 
@@ -2037,7 +2045,7 @@ namespace GardaTia
                             appendData(ref buffer, ref length, more, moreLength);
                         }
                     }
-                    if (length > 14)
+                    if (length > 14 && _protocol == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_IDG)
                     {
                         int expected = buffer[13] + buffer[12] * 256 + 16;
                         if (length != expected && length > expected)
@@ -2080,8 +2088,8 @@ namespace GardaTia
                                 if (moreLength > 0) appendData(ref result, ref extraLength, more, moreLength);
                                 else
                                 {
-                                    buffer = createNAKResponse();
-                                    length = 9;
+                                    result = createNAKResponse();
+                                    extraLength = 9;
                                 }
                             }
                             if (extraLength > 0)
@@ -2114,11 +2122,11 @@ namespace GardaTia
                         int offset = 0;
                         while (offset < length)
                         {
-                            if (result[offset] == 2)
+                            if (result[offset] == 2 && offset + 2 < length)
                             {
                                 short frameLength = result[offset + 2];
                                 frameLength = (short)(frameLength << 8 & 0xFF00 | result[offset + 1]);
-                                if (result[offset + frameLength + 5] == 3)
+                                if (offset + frameLength + 5 < length && result[offset + frameLength + 5] == 3)
                                 {
                                     int size = frameLength + 6;
                                     byte[] frame = new byte[size];
@@ -2218,6 +2226,7 @@ namespace GardaTia
                             if (buffer[0] == 86 && buffer[1] == 105 && buffer[2] == 86 && buffer[11] == 8)
                             {
                                 ZALNORIA_Device.sendCallback(DeviceState.SwipeTimeout, null, null, null, RETURN_CODE.RETURN_CODE_DO_SUCCESS);
+                                if (Common.mutexEnabled) Common.mutex.ReleaseMutex();
                                 _inListenOnThread = false;
                                 _listenForEMVData = false;
                                 _waitForAdditionalData = false;
@@ -2242,6 +2251,7 @@ namespace GardaTia
                             {
                                 buffer[3] = 73;
                                 buffer[4] = 114;
+                                if (Common.mutexEnabled) Common.mutex.ReleaseMutex();
                                 continue;
                             }
                         }
@@ -2357,7 +2367,11 @@ namespace GardaTia
                 resetWaitingTime();
                 do
                 {
-                    if (!_waitForAdditionalData) return;
+                    if (!_waitForAdditionalData)
+                    {
+                        _inListenOnThread = false;
+                        return;
+                    }
                     if (listenTimedOut()) break;
                     if (_waitForAdditionalData_BufferMode)
                     {
@@ -2408,7 +2422,12 @@ namespace GardaTia
             if (!Open()) return RETURN_CODE.RETURN_CODE_ERR_DISCONNECT;
             commandExecuted = false;
             injectCommand = command;
-            while (!commandExecuted) Common.pause(200);
+            while (!commandExecuted && _inListenOnThread) Common.pause(200);
+            if (!commandExecuted)
+            {
+                injectCommand = null;
+                return RETURN_CODE.RETURN_CODE_FAILED;
+            }
             ZALNORIA_Device.sendDataReceiveCallback(deviceType, injectCommandResponse);
             if (!IsEligible(injectCommandResponse, ref response)) return RETURN_CODE.RETURN_CODE_FAILED;
             return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
@@ -2617,7 +2636,7 @@ namespace GardaTia
                 }
                 else
                 {
-                    if (response != null) sendCommand(Common.getByteArray("7346510130"), ref response, true);
+                    sendCommand(Common.getByteArray("7346510130"), ref response, true);
                     if (response != null && response.Length == 3 && response[0] == 21)
                     {
                         if (response[1] == 129)
@@ -2682,8 +2701,8 @@ namespace GardaTia
                 {
                     body = new byte[res5.Length - 4];
                     Array.Copy(res5, 2, body, 0, body.Length);
+                    return true;
                 }
-                return true;
             }
             body = new byte[res5.Length];
             Array.Copy(res5, body, body.Length);

@@ -152,7 +152,7 @@ namespace GardaTia
                     // the current device type is UniPay 1.5. If the reply has a byte at index 5
                     // equal to 0x31, the reader is treated as the alternate (TTK) variant: the
                     // entry is relabelled and isOriginal is set.
-                    if (ZALNORIA_Device.getDeviceType() == ZALNORIA_DEVICE_Types.ZALNORIA_DEVICE_UNIPAYI_V && isAlternate == false)
+                    if (type == ZALNORIA_DEVICE_Types.ZALNORIA_DEVICE_UNIPAYI_V && ZALNORIA_Device.getDeviceType() == ZALNORIA_DEVICE_Types.ZALNORIA_DEVICE_UNIPAYI_V && isAlternate == false)
                     {
                         byte[] result = null;
                         ZALNORIA_Device.SharedController.device_sendVivoCommandP2(0x09, 0x01, null, ref result);

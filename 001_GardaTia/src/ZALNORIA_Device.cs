@@ -358,8 +358,7 @@ namespace GardaTia
                 return;
             }
 
-            // Unlike executeDLL, the type name here includes "_UWP" before ".MilaRex_".
-            Type type = dll.GetType(Profile.dllType() + "_" + a[0] + "_UWP.MilaRex_" + a[0]);
+            Type type = dll.GetType(Profile.dllType() + "_" + a[0] + ".MilaRex_" + a[0]);
             if (type == null)
             {
                 return;
@@ -562,13 +561,15 @@ namespace GardaTia
             else if (myMFCCallback != null)
             {
                 Parameters param = new Parameters();
+                GCHandle dataHandle = new GCHandle();
                 param.sender = (int)_senderSent;
                 param.state = (int)DeviceState.DataSent;
                 byte[] data = (byte[])state;
 
                 if (data != null && data.Length > 0)
                 {
-                    param.data = (GCHandle.Alloc(data, GCHandleType.Pinned)).AddrOfPinnedObject();
+                    dataHandle = GCHandle.Alloc(data, GCHandleType.Pinned);
+                    param.data = dataHandle.AddrOfPinnedObject();
                     param.dataSize = data.Length;
                 }
                 else
@@ -582,6 +583,7 @@ namespace GardaTia
                 param.transactionResultCode = (int)RETURN_CODE.RETURN_CODE_DO_SUCCESS;
 
                 myMFCCallback(param);
+                if (dataHandle.IsAllocated) dataHandle.Free();
             }
         }
 
@@ -667,6 +669,7 @@ namespace GardaTia
             else if (myMFCCallback != null)
             {
                 Parameters paramP = new Parameters();
+                GCHandle dataHandle = new GCHandle();
                 paramP.sender = (int)param[0];
                 paramP.state = (int)DeviceState.Connected;
                 // The native callback receives these fixed five bytes, not the one-byte sender
@@ -675,7 +678,8 @@ namespace GardaTia
 
                 if (data != null && data.Length > 0)
                 {
-                    paramP.data = (GCHandle.Alloc(data, GCHandleType.Pinned)).AddrOfPinnedObject();
+                    dataHandle = GCHandle.Alloc(data, GCHandleType.Pinned);
+                    paramP.data = dataHandle.AddrOfPinnedObject();
                     paramP.dataSize = data.Length;
                 }
                 else
@@ -689,6 +693,7 @@ namespace GardaTia
                 paramP.transactionResultCode = 0;
 
                 myMFCCallback(paramP);
+                if (dataHandle.IsAllocated) dataHandle.Free();
             }
         }
 
@@ -720,13 +725,15 @@ namespace GardaTia
             else if (myMFCCallback != null)
             {
                 Parameters paramP = new Parameters();
+                GCHandle dataHandle = new GCHandle();
                 paramP.sender = (int)param[0];
                 paramP.state = (int)DeviceState.Disconnected;
                 byte[] data = (byte[])state;
 
                 if (data != null && data.Length > 0)
                 {
-                    paramP.data = (GCHandle.Alloc(data, GCHandleType.Pinned)).AddrOfPinnedObject();
+                    dataHandle = GCHandle.Alloc(data, GCHandleType.Pinned);
+                    paramP.data = dataHandle.AddrOfPinnedObject();
                     paramP.dataSize = data.Length;
                 }
                 else
@@ -742,6 +749,7 @@ namespace GardaTia
                 needCheckDataKeyExist = true;
                 if (myMFCCallback != null)
                     myMFCCallback(paramP);
+                if (dataHandle.IsAllocated) dataHandle.Free();
             }
 
         }
@@ -928,13 +936,15 @@ namespace GardaTia
         else if (myMFCCallback != null)
         {
             Parameters paramP = new Parameters();
+            GCHandle dataHandle = new GCHandle();
             paramP.sender = (int)_senderReceived;
             paramP.state = (int)DeviceState.DataReceived;
             byte[] data = (byte[])state;
 
             if (data != null && data.Length > 0)
             {
-                paramP.data = (GCHandle.Alloc(data, GCHandleType.Pinned)).AddrOfPinnedObject();
+                dataHandle = GCHandle.Alloc(data, GCHandleType.Pinned);
+                paramP.data = dataHandle.AddrOfPinnedObject();
                 paramP.dataSize = data.Length;
             }
             else
@@ -948,6 +958,7 @@ namespace GardaTia
             paramP.transactionResultCode = 0;
 
             myMFCCallback(paramP);
+            if (dataHandle.IsAllocated) dataHandle.Free();
         }
     }
 
@@ -965,13 +976,15 @@ namespace GardaTia
         else if (myMFCCallback != null)
         {
             Parameters paramP = new Parameters();
+            GCHandle dataHandle = new GCHandle();
             paramP.sender = (int)param[0];
             paramP.state = (int)DeviceState.DefaultDeviceTypeChange;
             byte[] data = (byte[])state;
 
             if (data != null && data.Length > 0)
             {
-                paramP.data = (GCHandle.Alloc(data, GCHandleType.Pinned)).AddrOfPinnedObject();
+                dataHandle = GCHandle.Alloc(data, GCHandleType.Pinned);
+                paramP.data = dataHandle.AddrOfPinnedObject();
                 paramP.dataSize = data.Length;
             }
             else
@@ -985,6 +998,7 @@ namespace GardaTia
             paramP.transactionResultCode = 0;
 
             myMFCCallback(paramP);
+            if (dataHandle.IsAllocated) dataHandle.Free();
         }
     }
 
@@ -1066,15 +1080,17 @@ namespace GardaTia
         else if (myMFCCallback != null)
         {
             Parameters paramP = new Parameters();
+            GCHandle dataHandle = new GCHandle(), cardHandle = new GCHandle(), emvHandle = new GCHandle();
             paramP.sender = (int)_deviceType;
             paramP.state = (int)callBackLogic._cbstate;
             byte[] data = callBackLogic._cbdata;
 
             if (data != null && data.Length > 0)
             {
-                // The data is pinned so the native side receives a fixed address; the handle is
-                // not freed in this method.
-                paramP.data = (GCHandle.Alloc(data, GCHandleType.Pinned)).AddrOfPinnedObject();
+                // The data is pinned so the native side receives a fixed address while the
+                // callback runs; the handles are freed when it returns.
+                dataHandle = GCHandle.Alloc(data, GCHandleType.Pinned);
+                paramP.data = dataHandle.AddrOfPinnedObject();
                 paramP.dataSize = data.Length;
             }
             else
@@ -1087,8 +1103,8 @@ namespace GardaTia
             {
                 // Card and EMV objects are passed as GCHandle pointers, not pinned memory; the
                 // native side gets an opaque handle.
-                GCHandle gch = GCHandle.Alloc(callBackLogic._cbcard);
-                paramP.card = GCHandle.ToIntPtr(gch);
+                cardHandle = GCHandle.Alloc(callBackLogic._cbcard);
+                paramP.card = GCHandle.ToIntPtr(cardHandle);
             }
             else
             {
@@ -1097,8 +1113,8 @@ namespace GardaTia
 
             if (callBackLogic._cbemvCallback != null)
             {
-                GCHandle gch = GCHandle.Alloc(callBackLogic._cbemvCallback);
-                paramP.emvCallback = GCHandle.ToIntPtr(gch);
+                emvHandle = GCHandle.Alloc(callBackLogic._cbemvCallback);
+                paramP.emvCallback = GCHandle.ToIntPtr(emvHandle);
             }
             else
             {
@@ -1108,6 +1124,9 @@ namespace GardaTia
             paramP.transactionResultCode = (int)callBackLogic._cbtransactionResultCode;
 
             myMFCCallback(paramP);
+            if (dataHandle.IsAllocated) dataHandle.Free();
+            if (cardHandle.IsAllocated) cardHandle.Free();
+            if (emvHandle.IsAllocated) emvHandle.Free();
         }
     }
 

@@ -245,9 +245,8 @@ namespace KioskIII_ctls
 							{
 								if (StatusCode == null)
 									StatusCode = "00";
-								// Only groups whose FFE4 value parses below 8 are listed. The
-								// value is parsed as decimal, so a non-numeric string throws.
-								if (Convert.ToInt32(StatusCode) < 8)
+								// Only groups whose FFE4 value, read as hex, is below 8 are listed.
+								if (Convert.ToInt32(StatusCode, 16) < 8)
 								{
 									string ResponseAID = null;
 									if (UnEncrypted.TryGetValue("9F06", out ResponseAID))
@@ -413,6 +412,7 @@ namespace KioskIII_ctls
 			byte[] req = new byte[1] { 0x00 };
 
             //modified for NO PIN and AN 26.10
+            key = (byte[])key.Clone();
             byte st_byte = key[33];
             key[33] = key[32];
             key[32] = st_byte;
@@ -496,7 +496,7 @@ namespace KioskIII_ctls
                             {
                                 if (StatusCode == null)
                                     StatusCode = "00";
-                                if (Convert.ToInt32(StatusCode) < 8)
+                                if (Convert.ToInt32(StatusCode, 16) < 8)
                                 {
                                     string ResponseAID = null;
                                     if (UnEncrypted.TryGetValue("9F06", out ResponseAID))
@@ -848,15 +848,14 @@ namespace KioskIII_ctls
 			// Tags the caller supplied win; defaults are added only for tags that are absent.
 			if (!_tags.TryGetValue("9F02",out tagValue))   // Amount, Authorized
 			{
-				// The amount is scaled by 10^exponent and truncated, not rounded, e.g. 12.34 with
-				// exponent 2 gives 1234, sent as "000000001234". Binary doubles can truncate one
-				// unit low (e.g. 0.29 * 100 gives 28), and amounts above int.MaxValue overflow.
-				int AmtAuth = (int)(amount * System.Math.Pow(10,exponent));
+				// The amount is scaled by 10^exponent and rounded to whole minor units, e.g. 12.34
+				// with exponent 2 gives 1234, sent as "000000001234".
+				long AmtAuth = (long)System.Math.Round(amount * System.Math.Pow(10,exponent));
 				_tags.Add("9F02", AmtAuth.ToString("D12"));
 			}
 			if (!_tags.TryGetValue("9F03",out tagValue))   // Amount, Other
 			{
-				int AmtOther = (int)(amtOther * System.Math.Pow(10,exponent));
+				long AmtOther = (long)System.Math.Round(amtOther * System.Math.Pow(10,exponent));
 				_tags.Add("9F03", AmtOther.ToString("D12"));
 			}
 			if (!_tags.TryGetValue("9C",out tagValue))   // Transaction Type

@@ -215,11 +215,11 @@ namespace L100_pin
             commandData = Common.getByteArray("75460B");
             if (commandData.Length < 2)
                 return RETURN_CODE.BUFFER_ERROR;
-            // The send result only decides whether the event flag is raised. This method returns
-            // SUCCESS in every case past the buffer check.
-            if (MilaRexComm.sendCommand(commandData, ref responseData, true, timeout) == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+            // A successful send raises the event flag; the send result is returned.
+            RETURN_CODE code = MilaRexComm.sendCommand(commandData, ref responseData, true, timeout);
+            if (code == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 ZALNORIA_Device.pinpadEvent = true;
-            return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
+            return code;
         }
 
         public static RETURN_CODE pin_promptForAmountInput(int messageID, int languageID, int minLen, int maxLen, int timeout)
