@@ -35,7 +35,7 @@ namespace KioskIII_ctls
 
             // The AID is wrapped as a 9F06 TLV with a one-byte hex length, e.g. a 7-byte AID gives
             // "9F0607" followed by the AID hex.
-            req = GardaTia.Common.grsiP2Command(0x04, 0x04, GardaTia.Common.getByteArray("9F06" + AID.Length.ToString("X2") + GardaTia.Common.getHexStringFromBytes(AID)));
+            req = GardaTia.Common.vivoP2Command(0x04, 0x04, GardaTia.Common.getByteArray("9F06" + AID.Length.ToString("X2") + GardaTia.Common.getHexStringFromBytes(AID)));
             if (req.Length < 2)
             {
                 return RETURN_CODE.STRUCTURED_PACKET_SIZE_ERROR;
@@ -77,7 +77,7 @@ namespace KioskIII_ctls
             byte[] rsp = new byte[1] { 0x00 };
             byte[] req = new byte[1] { 0x00 };
 
-            req = GardaTia.Common.grsiP2Command(0xd0, 0x04, capk);
+            req = GardaTia.Common.vivoP2Command(0xd0, 0x04, capk);
             if (req.Length < 2)
             {
                 return RETURN_CODE.STRUCTURED_PACKET_SIZE_ERROR;
@@ -107,7 +107,7 @@ namespace KioskIII_ctls
             byte[] rsp = new byte[1] { 0x00 };
             byte[] req = new byte[1] { 0x00 };
 
-            req = GardaTia.Common.grsiP2Command(0xd0, 0x05);
+            req = GardaTia.Common.vivoP2Command(0xd0, 0x05);
             if (req.Length < 2)
             {
                 return RETURN_CODE.STRUCTURED_PACKET_SIZE_ERROR;
@@ -155,7 +155,7 @@ namespace KioskIII_ctls
             byte[] req = new byte[1] { 0x00 };
             // Turns off any wait for extra data before a request that can take up to 6000 ms.
             GardaTia.MilaRexComm.cancelWaitForAdditionalData();
-            req = GardaTia.Common.grsiP2Command(0x03, 0x07);
+            req = GardaTia.Common.vivoP2Command(0x03, 0x07);
             if (req.Length < 2)
             {
                 return RETURN_CODE.STRUCTURED_PACKET_SIZE_ERROR;
@@ -204,7 +204,7 @@ namespace KioskIII_ctls
 			byte[] rsp = new byte[1] { 0x00 };
 			byte[] req = new byte[1] { 0x00 };
 
-			req = GardaTia.Common.grsiP2Command(0x03, 0x05);
+			req = GardaTia.Common.vivoP2Command(0x03, 0x05);
 			if (req.Length < 2)
 			{
 				return RETURN_CODE.STRUCTURED_PACKET_SIZE_ERROR;
@@ -286,7 +286,7 @@ namespace KioskIII_ctls
 
             byte[] rsp = new byte[1] { 0x00 };
             byte[] req = new byte[1] { 0x00 };
-            req = GardaTia.Common.grsiP2Command(0x04,0x02,GardaTia.Common.getByteArray(GardaTia.Common.getHexStringFromBytes(tlv)));
+            req = GardaTia.Common.vivoP2Command(0x04,0x02,GardaTia.Common.getByteArray(GardaTia.Common.getHexStringFromBytes(tlv)));
 			if (req.Length < 2)
 			{
 				return RETURN_CODE.STRUCTURED_PACKET_SIZE_ERROR;
@@ -325,7 +325,7 @@ namespace KioskIII_ctls
 			byte[] rsp = new byte[1] { 0x00 };
 			byte[] req = new byte[1] { 0x00 };
 
-			req = GardaTia.Common.grsiP2Command(0x04, 0x03, GardaTia.Common.getByteArray(GardaTia.Common.getHexStringFromBytes(tlv)));
+			req = GardaTia.Common.vivoP2Command(0x04, 0x03, GardaTia.Common.getByteArray(GardaTia.Common.getHexStringFromBytes(tlv)));
 			if (req.Length < 2)
 			{
 				return RETURN_CODE.STRUCTURED_PACKET_SIZE_ERROR;
@@ -371,7 +371,7 @@ namespace KioskIII_ctls
             if (tags.Count == 0)
                 return RETURN_CODE.INVALID_PARAMETER;
 
-            req = GardaTia.Common.grsiP2Command(0x04, 0x00, tlv);
+            req = GardaTia.Common.vivoP2Command(0x04, 0x00, tlv);
             if (req.Length < 2)
             {
                 return RETURN_CODE.STRUCTURED_PACKET_SIZE_ERROR;
@@ -417,7 +417,7 @@ namespace KioskIII_ctls
             key[33] = key[32];
             key[32] = st_byte;
 
-            req = GardaTia.Common.grsiP2Command(0xd0, 0x03, key);
+            req = GardaTia.Common.vivoP2Command(0xd0, 0x03, key);
 			if (req.Length < 2)
 			{
 				return RETURN_CODE.STRUCTURED_PACKET_SIZE_ERROR;
@@ -459,7 +459,7 @@ namespace KioskIII_ctls
             // Fetches the whole AID list and picks the entry whose 9F06 matches the AID, comparing
             // hex without regard to case. If none matches, SUCCESS is returned and tlv is left
             // unchanged.
-            req = GardaTia.Common.grsiP2Command(0x03, 0x05);
+            req = GardaTia.Common.vivoP2Command(0x03, 0x05);
             if (req.Length < 2)
             {
                 return RETURN_CODE.STRUCTURED_PACKET_SIZE_ERROR;
@@ -530,7 +530,7 @@ namespace KioskIII_ctls
             byte[] rsp = new byte[1] { 0x00 };
             byte[] req = new byte[1] { 0x00 };
 
-            req = GardaTia.Common.grsiP2Command(0xd0, 0x01, capk);
+            req = GardaTia.Common.vivoP2Command(0xd0, 0x01, capk);
             if (req.Length < 2)
             {
                 return RETURN_CODE.STRUCTURED_PACKET_SIZE_ERROR;
@@ -568,7 +568,7 @@ namespace KioskIII_ctls
 			byte[] rsp = new byte[1] { 0x00 };
 			byte[] req = new byte[1] { 0x00 };
 
-			req = GardaTia.Common.grsiP2Command(0xd0, 0x07, RID);
+			req = GardaTia.Common.vivoP2Command(0xd0, 0x07, RID);
 			if (req.Length < 2)
 			{
 				return RETURN_CODE.STRUCTURED_PACKET_SIZE_ERROR;
@@ -616,7 +616,7 @@ namespace KioskIII_ctls
 			byte[] rsp = new byte[1] { 0x00 };
 			byte[] req = new byte[1] { 0x00 };
 
-			req = GardaTia.Common.grsiP2Command(0xd0, 0x06);
+			req = GardaTia.Common.vivoP2Command(0xd0, 0x06);
 			if (req.Length < 2)
 			{
 				return RETURN_CODE.STRUCTURED_PACKET_SIZE_ERROR;
@@ -695,7 +695,7 @@ namespace KioskIII_ctls
 
             // The group number goes as a one-byte FFE4 tag, so only 0 to 255 fits in two hex
             // digits.
-            req = GardaTia.Common.grsiP2Command(0x04, 0x05, GardaTia.Common.getByteArray("FFE401" + group.ToString("X2")));
+            req = GardaTia.Common.vivoP2Command(0x04, 0x05, GardaTia.Common.getByteArray("FFE401" + group.ToString("X2")));
             if (req.Length < 2)
             {
                 return RETURN_CODE.STRUCTURED_PACKET_SIZE_ERROR;
@@ -725,7 +725,7 @@ namespace KioskIII_ctls
 			byte[] rsp = new byte[1] { 0x00 };
 			byte[] req = new byte[1] { 0x00 };
 
-			req = GardaTia.Common.grsiP2Command(0x03, 0x06, GardaTia.Common.getByteArray("FFE401" + group.ToString("X2")));
+			req = GardaTia.Common.vivoP2Command(0x03, 0x06, GardaTia.Common.getByteArray("FFE401" + group.ToString("X2")));
 			if (req.Length < 2)
 			{
 				return RETURN_CODE.STRUCTURED_PACKET_SIZE_ERROR;
@@ -757,7 +757,7 @@ namespace KioskIII_ctls
             byte[] rsp = new byte[1] { 0x00 };
             byte[] req = new byte[1] { 0x00 };
 
-            req = GardaTia.Common.grsiP2Command(0x03, 0x02);
+            req = GardaTia.Common.vivoP2Command(0x03, 0x02);
             if (req.Length < 2)
             {
                 return RETURN_CODE.STRUCTURED_PACKET_SIZE_ERROR;
@@ -891,7 +891,7 @@ namespace KioskIII_ctls
                 }
             }
 			GardaTia.MilaRexComm.possibleResponse();
-			req = GardaTia.Common.grsiP2Command(0x02,0x40, 
+			req = GardaTia.Common.vivoP2Command(0x02,0x40, 
 				GardaTia.Common.getByteArray(timeout.ToString("X2")+
 				GardaTia.Common.getHexStringFromBytes(GardaTia.Common.encodeTags(_tags))));
             RETURN_CODE rt = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
@@ -939,7 +939,7 @@ namespace KioskIII_ctls
             byte[] rsp = new byte[1] { 0x00 };
 			byte[] req = new byte[1] { 0x00 };
             bool waitForLightedResponse = false;
-            req = GardaTia.Common.grsiP2Command(0x05, 0x01);
+            req = GardaTia.Common.vivoP2Command(0x05, 0x01);
             if (req.Length < 2)
             {
                 return RETURN_CODE.STRUCTURED_PACKET_SIZE_ERROR;
