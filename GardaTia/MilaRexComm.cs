@@ -732,21 +732,21 @@ namespace GardaTia
             return 1;
         }
 
-        static private uint beginSendingDataBLE(byte[] aucpmData)
+        static private uint beginSendingDataBLE(byte[] aucmpData)
         {
             if (BLEDevice.ConnectionStatus == BluetoothConnectionStatus.Connected)
             {
-                while (aucpmData.Length != 0)
+                while (aucmpData.Length != 0)
                 {
-                    byte[] packet = new byte[(aucpmData.Length > 20 ? 20 : aucpmData.Length)];
-                    Array.Copy(aucpmData, 0, packet, 0, packet.Length);
+                    byte[] packet = new byte[(aucmpData.Length > 20 ? 20 : aucmpData.Length)];
+                    Array.Copy(aucmpData, 0, packet, 0, packet.Length);
                     Task<GattCommunicationStatus> writeResult = BLEDeviceCharacteristic.WriteValueAsync(packet.AsBuffer(), GattWriteOption.WriteWithoutResponse).AsTask();
                     writeResult.Wait();
                     if (writeResult.Result != GattCommunicationStatus.Success) return 1;
-                    if (aucpmData.Length - packet.Length < 1) return 0;
-                    byte[] aucpmDataRemainder = new byte[aucpmData.Length - packet.Length];
-                    Array.Copy(aucpmData, packet.Length, aucpmDataRemainder, 0, aucpmData.Length - packet.Length);
-                    aucpmData = aucpmDataRemainder;
+                    if (aucmpData.Length - packet.Length < 1) return 0;
+                    byte[] dataRemainder = new byte[aucmpData.Length - packet.Length];
+                    Array.Copy(aucmpData, packet.Length, dataRemainder, 0, aucmpData.Length - packet.Length);
+                    aucmpData = dataRemainder;
                 }
             }
             return 1;
@@ -1215,12 +1215,12 @@ namespace GardaTia
             return data;
         }
 
-        static private uint waitForSerialInput(ref byte[] response, int thetimeout)
+        static private uint waitForSerialInput(ref byte[] response, int timeout)
         {
             byte[] data = readDataViaSerialPort(myPort.InputStream);
             Stopwatch watch = new Stopwatch();
             watch.Start();
-            while (data.Length == 0 && watch.ElapsedMilliseconds < thetimeout) data = readDataViaSerialPort(myPort.InputStream);
+            while (data.Length == 0 && watch.ElapsedMilliseconds < timeout) data = readDataViaSerialPort(myPort.InputStream);
             watch.Stop();
             if (data.Length == 0) return 0;
             response = new byte[data.Length];
@@ -1228,10 +1228,10 @@ namespace GardaTia
             return (uint)response.Length;
         }
 
-        public uint serial_Read(ref byte[] response, int thetimeout)
+        public uint serial_Read(ref byte[] response, int timeout)
         {
             if (myPort == null || !serial_IsOpened()) return 0;
-            return waitForSerialInput(ref response, thetimeout);
+            return waitForSerialInput(ref response, timeout);
         }
 
         public static bool detectSerialDevice(int baud, List<ZALNORIA_Device.DEVICE_INFO> arrayDeviceInfo)
@@ -1592,7 +1592,7 @@ namespace GardaTia
                         else
                         {
                             if (!IsEligible(received, ref response)) return RETURN_CODE.RETURN_CODE_FAILED;
-                            if (!IsEligibleToWaitAddtionalData(received, ref response)) _waitForAdditionalData = false;
+                            if (!IsEligibleToWaitAdditionalData(received, ref response)) _waitForAdditionalData = false;
                         }
                     }
                     _noResponse = false;
@@ -1644,7 +1644,7 @@ namespace GardaTia
                     {
                         ZALNORIA_Device.sendDataReceiveCallback(deviceType, received);
                         if (!IsEligible(received, ref response)) return RETURN_CODE.RETURN_CODE_FAILED;
-                        if (!IsEligibleToWaitAddtionalData(received, ref response)) _waitForAdditionalData = false;
+                        if (!IsEligibleToWaitAdditionalData(received, ref response)) _waitForAdditionalData = false;
                     }
                     _noResponse = false;
                     if (rc > 0 && received.Length > 12)
@@ -2433,15 +2433,15 @@ namespace GardaTia
             return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
         }
 
-        static private bool checkIsEMVCanceled(byte[] respI)
+        static private bool checkIsEMVCanceled(byte[] frame)
         {
             bool cancelled = false;
-            if (respI.Length < 2) return false;
-            if (respI[0] == 2 && respI[respI.Length - 1] == 3 && respI.Length > 6)
+            if (frame.Length < 2) return false;
+            if (frame[0] == 2 && frame[frame.Length - 1] == 3 && frame.Length > 6)
             {
-                short length = (short)(respI[2] & 0xFF);
-                length = (short)(length << 8 & 0xFF00 | respI[1] & 0xFF);
-                if (respI.Length == length + 6 && length == 4 && respI[3] == 6 && respI[4] == 0 && respI[5] == 18)
+                short length = (short)(frame[2] & 0xFF);
+                length = (short)(length << 8 & 0xFF00 | frame[1] & 0xFF);
+                if (frame.Length == length + 6 && length == 4 && frame[3] == 6 && frame[4] == 0 && frame[5] == 18)
                 {
                     cancelled = true;
                     ZALNORIATransactionData transaction = new ZALNORIATransactionData();
@@ -2451,10 +2451,10 @@ namespace GardaTia
             return cancelled;
         }
 
-        static private bool processNotification(byte[] respI)
+        static private bool processNotification(byte[] frame)
         {
             EVENT_NOTIFICATION_Types notification = EVENT_NOTIFICATION_Types.EVENT_NOTIFICATION_UNKNOWN;
-            bool isNotification = Common.checkNotification(respI, ref notification);
+            bool isNotification = Common.checkNotification(frame, ref notification);
             if (isNotification)
             {
                 ZALNORIATransactionData transaction = new ZALNORIATransactionData();
@@ -2681,75 +2681,75 @@ namespace GardaTia
             Task.Factory.StartNew(() => listenOnThreadLoop(), CancellationToken.None, TaskCreationOptions.None, TaskScheduler.Default);
         }
 
-        private bool IsEligibleITP(byte[] res5, ref byte[] body)
+        private bool IsEligibleITP(byte[] frame, ref byte[] body)
         {
-            if (res5.Length == 1 && (res5[0] == 21 || res5[0] == 6))
+            if (frame.Length == 1 && (frame[0] == 21 || frame[0] == 6))
             {
-                body = new byte[res5.Length];
-                Array.Copy(res5, body, body.Length);
+                body = new byte[frame.Length];
+                Array.Copy(frame, body, body.Length);
                 return true;
             }
-            if (res5.Length < 3)
+            if (frame.Length < 3)
             {
-                body = new byte[res5.Length];
-                Array.Copy(res5, body, body.Length);
+                body = new byte[frame.Length];
+                Array.Copy(frame, body, body.Length);
                 return false;
             }
-            if (res5[0] == 6 && res5[1] == 2 && res5[res5.Length - 2] == 3)
+            if (frame[0] == 6 && frame[1] == 2 && frame[frame.Length - 2] == 3)
             {
-                if (Common.CalculateLRC(res5, res5.Length - 1) == res5[res5.Length - 1])
+                if (Common.CalculateLRC(frame, frame.Length - 1) == frame[frame.Length - 1])
                 {
-                    body = new byte[res5.Length - 4];
-                    Array.Copy(res5, 2, body, 0, body.Length);
+                    body = new byte[frame.Length - 4];
+                    Array.Copy(frame, 2, body, 0, body.Length);
                     return true;
                 }
             }
-            body = new byte[res5.Length];
-            Array.Copy(res5, body, body.Length);
+            body = new byte[frame.Length];
+            Array.Copy(frame, body, body.Length);
             return false;
         }
 
-        private bool IsEligibleIDG(byte[] res5, ref byte[] body)
+        private bool IsEligibleIDG(byte[] frame, ref byte[] body)
         {
-            if (res5.Length < 5) return false;
-            int crc = Common.CalculateCRC(res5, res5.Length - 2);
+            if (frame.Length < 5) return false;
+            int crc = Common.CalculateCRC(frame, frame.Length - 2);
             byte crcLow = (byte)(crc & 0xFF);
             byte crcHigh = (byte)((crc & 0xFF00) >> 8);
-            if (crcLow != res5[res5.Length - 1]) return false;
-            if (crcHigh != res5[res5.Length - 2]) return false;
-            body = new byte[res5.Length - 2];
-            Array.Copy(res5, body, body.Length);
+            if (crcLow != frame[frame.Length - 1]) return false;
+            if (crcHigh != frame[frame.Length - 2]) return false;
+            body = new byte[frame.Length - 2];
+            Array.Copy(frame, body, body.Length);
             return true;
         }
 
-        private bool IsEligible(byte[] res5, ref byte[] body)
+        private bool IsEligible(byte[] frame, ref byte[] body)
         {
-            if (res5 == null) return false;
-            if (res5.Length < 3) return false;
-            if (res5.Length > 10 && (res5[res5.Length - 1] == 13 || inRKI))
+            if (frame == null) return false;
+            if (frame.Length < 3) return false;
+            if (frame.Length > 10 && (frame[frame.Length - 1] == 13 || inRKI))
             {
-                body = new byte[res5.Length];
-                Array.Copy(res5, body, body.Length);
+                body = new byte[frame.Length];
+                Array.Copy(frame, body, body.Length);
                 return true;
             }
-            if (res5[0] == 86 && res5[1] == 105 && res5[2] == 86) return IsEligibleIDG(res5, ref body);
-            int length = res5[2] * 256 + res5[1];
-            if (res5.Length != length + 6) return false;
-            if (res5[0] != 6 && res5[0] != 21 && res5[res5.Length - 1] != 3) return false;
+            if (frame[0] == 86 && frame[1] == 105 && frame[2] == 86) return IsEligibleIDG(frame, ref body);
+            int length = frame[2] * 256 + frame[1];
+            if (frame.Length != length + 6) return false;
+            if (frame[0] != 6 && frame[0] != 21 && frame[frame.Length - 1] != 3) return false;
             body = new byte[length];
-            Array.Copy(res5, 3, body, 0, length);
-            if (res5[res5.Length - 3] != computeLRC(body)) return false;
-            if (res5[res5.Length - 2] != computeSUM(body)) return false;
+            Array.Copy(frame, 3, body, 0, length);
+            if (frame[frame.Length - 3] != computeLRC(body)) return false;
+            if (frame[frame.Length - 2] != computeSUM(body)) return false;
             return true;
         }
 
-        private bool IsEligibleToWaitAddtionalData(byte[] res5, ref byte[] body)
+        private bool IsEligibleToWaitAdditionalData(byte[] frame, ref byte[] body)
         {
-            if (protocol == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_IDG) return IsEligibleIDG(res5, ref body);
-            int length = res5[2] * 256 + res5[1];
-            if (res5.Length != length + 6) return false;
-            if (res5[0] == 21) return false;
-            if (res5[3] == 21) return false;
+            if (protocol == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_IDG) return IsEligibleIDG(frame, ref body);
+            int length = frame[2] * 256 + frame[1];
+            if (frame.Length != length + 6) return false;
+            if (frame[0] == 21) return false;
+            if (frame[3] == 21) return false;
             return true;
         }
 

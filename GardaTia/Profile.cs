@@ -889,13 +889,13 @@ namespace GardaTia
                 }
             }
 
-            MilaRexComm uipayI_V_Check = getComm(ZALNORIA_DEVICE_Types.ZALNORIA_DEVICE_UNIPAYI_V, DEVICE_INTERFACE_Types.DEVICE_INTERFACE_USB);
-            if (uipayI_V_Check != null)
+            MilaRexComm uniPayI_V_Check = getComm(ZALNORIA_DEVICE_Types.ZALNORIA_DEVICE_UNIPAYI_V, DEVICE_INTERFACE_Types.DEVICE_INTERFACE_USB);
+            if (uniPayI_V_Check != null)
             {
                 // The second probe passes the product id 0x3140 directly instead of calling
                 // getPID. This keeps the disconnect check looking for the TTK id even while
                 // isOriginal is true, when getPID would return 0x3130 for both probes.
-                if (uipayI_V_Check.usb_LookForDevice(getVID(ZALNORIA_DEVICE_Types.ZALNORIA_DEVICE_UNIPAYI_V, DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_IDG, false, false), getPID(ZALNORIA_DEVICE_Types.ZALNORIA_DEVICE_UNIPAYI_V, DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_IDG, false, false)) == false && uipayI_V_Check.usb_LookForDevice(getVID(ZALNORIA_DEVICE_Types.ZALNORIA_DEVICE_UNIPAYI_V, DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_IDG, false, true), 0x3140) == false)
+                if (uniPayI_V_Check.usb_LookForDevice(getVID(ZALNORIA_DEVICE_Types.ZALNORIA_DEVICE_UNIPAYI_V, DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_IDG, false, false), getPID(ZALNORIA_DEVICE_Types.ZALNORIA_DEVICE_UNIPAYI_V, DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_IDG, false, false)) == false && uniPayI_V_Check.usb_LookForDevice(getVID(ZALNORIA_DEVICE_Types.ZALNORIA_DEVICE_UNIPAYI_V, DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_IDG, false, true), 0x3140) == false)
                 {
                     isOriginal = false;
                     removeDevice(ZALNORIA_DEVICE_Types.ZALNORIA_DEVICE_UNIPAYI_V.ToString() + DEVICE_INTERFACE_Types.DEVICE_INTERFACE_USB.ToString());
@@ -909,7 +909,7 @@ namespace GardaTia
 
                             _inCheckForDisconnect = false;
                             resumeListen();
-                            uipayI_V_Check = null;
+                            uniPayI_V_Check = null;
                             return;
                         }
                         else

@@ -44,7 +44,7 @@ namespace GardaTia
         /// Command response timeout in milliseconds; setCmdTimeOutDuration replaces it with seconds
         /// × 1000.
         /// </summary>
-        public static int timeout = ZALNORIA_COMMAND_RESPONSE_TIMEOUT_MIMIMUM;
+        public static int timeout = ZALNORIA_COMMAND_RESPONSE_TIMEOUT_MINIMUM;
         /// <summary>
         /// Holds one callback's arguments so a posted call delivers the values it was queued with.
         /// </summary>
@@ -62,7 +62,7 @@ namespace GardaTia
         public static DEVICE_PROTOCOL_Types _protocolType = DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_UNKNOWN;
 
 
-        const int ZALNORIA_COMMAND_RESPONSE_TIMEOUT_MIMIMUM = 3000;
+        const int ZALNORIA_COMMAND_RESPONSE_TIMEOUT_MINIMUM = 3000;
         /// <summary>
         /// Exclusive upper bound in seconds for setCmdTimeOutDuration, so 60 is the largest value
         /// accepted.
@@ -3070,7 +3070,7 @@ namespace GardaTia
         /// <summary>
         /// The decision comes from the current protocol type; the byte array is not read.
         /// </summary>
-        public static Boolean IsNGAFormat(byte[] res5)
+        public static Boolean IsNGAFormat(byte[] frame)
         {
             if (ZALNORIA_Device._protocolType == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_NGA) return true;
             return false;
@@ -3081,23 +3081,23 @@ namespace GardaTia
         /// SUM, then the end byte, so the total is length + 6. For example, payload length 4 gives
         /// 10 bytes, with LRC at [7], SUM at [8] and the end byte at [9].
         /// </summary>
-        public static Boolean IsEligible(byte[] res5)
+        public static Boolean IsEligible(byte[] frame)
         {
-            if (res5.Length < 3) return false;
+            if (frame.Length < 3) return false;
             // Byte 2 is the high byte: [1] = 0x04, [2] = 0x01 gives 260.
-            int iPcktLen = res5[2] * 256 + res5[1];
-            if (res5.Length != iPcktLen + 6) return false;
+            int iPcktLen = frame[2] * 256 + frame[1];
+            if (frame.Length != iPcktLen + 6) return false;
             // Proper Start/, End Bytes
-            if ((res5[0] != SDK_ACK && res5[0] != SDK_NAK) && res5[res5.Length - 1] != SDK_ETX) return false;
+            if ((frame[0] != SDK_ACK && frame[0] != SDK_NAK) && frame[frame.Length - 1] != SDK_ETX) return false;
             //
             byte[] sData = new byte[iPcktLen];
             for (int i = 0; i < sData.Length; i++)
             {
-                sData[i] = res5[i + 3];
+                sData[i] = frame[i + 3];
             }
             // LRC and SUM cover only the payload, not the header or the length bytes.
-            if (res5[res5.Length - 3] != computeLRC(sData)) return false;
-            if (res5[res5.Length - 2] != computeSUM(sData)) return false;
+            if (frame[frame.Length - 3] != computeLRC(sData)) return false;
+            if (frame[frame.Length - 2] != computeSUM(sData)) return false;
             return true;
         }
 
