@@ -159,14 +159,12 @@ namespace GardaTia
 
             ZALNORIA_Device._dllVersions = new List<string>();
 
-            foreach (String dl in Profile.dllList)
+            foreach (String module in Profile.dllList)
             {
                 try
                 {
-                    string d = dl;
-
                     AssemblyName nm = new AssemblyName();
-                    nm.Name = d;
+                    nm.Name = module;
 
                     Assembly dll = null;
                     try
@@ -194,7 +192,7 @@ namespace GardaTia
                     {
                         // The type is named as executeDLL looks it up: "A_B_UWP" gives
                         // "A_B.MilaRex_B".
-                        String t = d.Substring(0, d.LastIndexOf('_'));
+                        String t = module.Substring(0, module.LastIndexOf('_'));
 
                         MethodInfo m = dll.GetType(t + ".MilaRex_" + t.Substring(t.LastIndexOf('_') + 1)).GetMethod("DLL_Version");
 
@@ -402,25 +400,25 @@ namespace GardaTia
 
             // Fixed 4096-byte output buffer for the native call; size reports how much of it was
             // filled.
-            byte[] cw = new byte[4096];
+            byte[] output = new byte[4096];
             int size = 0;
 
             byte[] commandWithMAC = new byte[command.Length + data.Length + 2];
 
-            int tmplength = data.Length;
+            int declaredLength = data.Length;
             if (!noMac)
             {
                 // With MAC the declared length includes 30 extra bytes that the MAC step adds. For
                 // example, 10 data bytes give 40, written as 0x28 0x00.
-                tmplength = data.Length + 22 + 8;
+                declaredLength = data.Length + 22 + 8;
             }
             int index = 0;
             // commandWithMAC = command + the 2 byte length + data
             Array.Copy(command, 0, commandWithMAC, 0, command.Length);
             index += command.Length;
             // The length is little-endian: low byte first, then high byte.
-            commandWithMAC[index++] = (byte)(tmplength & 0xFF);
-            commandWithMAC[index++] = (byte)((tmplength >> 8) & 0xFF);
+            commandWithMAC[index++] = (byte)(declaredLength & 0xFF);
+            commandWithMAC[index++] = (byte)((declaredLength >> 8) & 0xFF);
 
             if (data.Length != 0)
             {
@@ -440,12 +438,12 @@ namespace GardaTia
                 return size;
             }
             String BDK = retrieveBDK();
-            Spectrum_commandMAC(commandWithMAC, commandWithMAC.Length, cw, ref size, BDK, currentDeviceNonce, ksn, _spectrumUID);
+            Spectrum_commandMAC(commandWithMAC, commandWithMAC.Length, output, ref size, BDK, currentDeviceNonce, ksn, _spectrumUID);
 
             if (size > 0)
             {
                 response = new byte[size];
-                Array.Copy(cw, response, size);
+                Array.Copy(output, response, size);
             }
             return size;
         }
@@ -664,7 +662,7 @@ namespace GardaTia
 
             if (myCallback != null)
             {
-                myCallback((ZALNORIA_DEVICE_Types)param[0], DeviceState.Connected, (byte[])state, null, null, RETURN_CODE.RETURN_CODE_DO_SUCCESS);
+                myCallback((ZALNORIA_DEVICE_Types)param[0], DeviceState.Connected, param, null, null, RETURN_CODE.RETURN_CODE_DO_SUCCESS);
             }
             else if (myMFCCallback != null)
             {
@@ -720,7 +718,7 @@ namespace GardaTia
 
             if (myCallback != null)
             {
-                myCallback((ZALNORIA_DEVICE_Types)param[0], DeviceState.Disconnected, (byte[])state, null, null, RETURN_CODE.RETURN_CODE_DO_SUCCESS);
+                myCallback((ZALNORIA_DEVICE_Types)param[0], DeviceState.Disconnected, param, null, null, RETURN_CODE.RETURN_CODE_DO_SUCCESS);
             }
             else if (myMFCCallback != null)
             {
@@ -927,8 +925,6 @@ namespace GardaTia
     /// </summary>
     public static void _sendDataReceiveCallback(object state)
     {
-        byte[] param = (byte[])state;
-
         if (myCallback != null)
         {
              myCallback(_senderReceived, DeviceState.DataReceived, (byte[])state, null, null, RETURN_CODE.RETURN_CODE_DO_SUCCESS);
@@ -971,7 +967,7 @@ namespace GardaTia
 
         if (myCallback != null)
         {
-             myCallback((ZALNORIA_DEVICE_Types)param[0], DeviceState.DefaultDeviceTypeChange, (byte[])state, null, null, RETURN_CODE.RETURN_CODE_DO_SUCCESS);
+             myCallback((ZALNORIA_DEVICE_Types)param[0], DeviceState.DefaultDeviceTypeChange, param, null, null, RETURN_CODE.RETURN_CODE_DO_SUCCESS);
         }
         else if (myMFCCallback != null)
         {
@@ -1008,19 +1004,19 @@ namespace GardaTia
     /// </summary>
     public static void sendCallback(DeviceState state, byte[] data, ZALNORIATransactionData card, EMV_Callback emvCallback, RETURN_CODE transactionResultCode)
     {
-        CallbackClass callbackcl = new CallbackClass();
-        callbackcl._cbstate = state;
-        callbackcl._cbdata = data;
-        callbackcl._cbcard = card;
-        callbackcl._cbemvCallback = emvCallback;
-        callbackcl._cbtransactionResultCode = transactionResultCode;
+        CallbackClass arguments = new CallbackClass();
+        arguments._cbstate = state;
+        arguments._cbdata = data;
+        arguments._cbcard = card;
+        arguments._cbemvCallback = emvCallback;
+        arguments._cbtransactionResultCode = transactionResultCode;
         if (context != null)
         {
-            context.Post(_sendCallback, callbackcl);
+            context.Post(_sendCallback, arguments);
         }
         else
         {
-            _sendCallback(callbackcl);
+            _sendCallback(arguments);
         }
 
     }
@@ -1029,15 +1025,15 @@ namespace GardaTia
     /// Runs on the captured context when one exists. LED and timer handling here must happen before
     /// the application is notified.
     /// </summary>
-    private static void _sendCallback(object callbackcl)
+    private static void _sendCallback(object state)
     {
-        CallbackClass callBackLogic = (CallbackClass)callbackcl;
+        CallbackClass arguments = (CallbackClass)state;
 
         // In LED state 2, an LCD message id of 26 in a three-byte message moves to state 1 and
         // lets the next command skip the busy check.
         if (ZALNORIA_Device._ledStatus == 2)
         {
-            if (callBackLogic._cbemvCallback != null && callBackLogic._cbemvCallback.lcd_messages != null && callBackLogic._cbemvCallback.lcd_messages.Length == 3 && callBackLogic._cbemvCallback.lcd_messages[1] == 26)//EMV_LCD_MESSAGE_ID.EMV_LCD_MESSAGE_ID_REFER_TO_MOBILE_DEVICE
+            if (arguments._cbemvCallback != null && arguments._cbemvCallback.lcd_messages != null && arguments._cbemvCallback.lcd_messages.Length == 3 && arguments._cbemvCallback.lcd_messages[1] == 26)//EMV_LCD_MESSAGE_ID.EMV_LCD_MESSAGE_ID_REFER_TO_MOBILE_DEVICE
             {
                 bypassCheck = true;
                 ZALNORIA_Device._ledStatus = 1;
@@ -1046,15 +1042,15 @@ namespace GardaTia
 
         if (ZALNORIA_Device._ledStatus == 1)
         {
-            if (callBackLogic._cbemvCallback != null && callBackLogic._cbemvCallback.lcd_messages != null && callBackLogic._cbemvCallback.lcd_messages.Length == 3)
+            if (arguments._cbemvCallback != null && arguments._cbemvCallback.lcd_messages != null && arguments._cbemvCallback.lcd_messages.Length == 3)
             {
                 // In LED state 1, message ids 19 and 14 restart the reader's waiting time so the
                 // wait does not expire while the user handles the card.
-                if (callBackLogic._cbemvCallback.lcd_messages[1] == 19)//EMV_LCD_MESSAGE_ID.EMV_LCD_MESSAGE_ID_PLEASE_INSERT_CARD
+                if (arguments._cbemvCallback.lcd_messages[1] == 19)//EMV_LCD_MESSAGE_ID.EMV_LCD_MESSAGE_ID_PLEASE_INSERT_CARD
                 {
                     MilaRexComm.resetWaitingTime();
                 }
-                if (callBackLogic._cbemvCallback.lcd_messages[1] == 14)//EMV_LCD_MESSAGE_ID.EMV_LCD_MESSAGE_ID_PLEASE_REMOVE_CARD
+                if (arguments._cbemvCallback.lcd_messages[1] == 14)//EMV_LCD_MESSAGE_ID.EMV_LCD_MESSAGE_ID_PLEASE_REMOVE_CARD
                 {
                     MilaRexComm.resetWaitingTime();
                 }
@@ -1063,7 +1059,7 @@ namespace GardaTia
 
         // On a device timeout the busy flags are cleared first, so the two cancel commands are not
         // refused as busy, and then PIN entry and the EMV transaction are cancelled.
-        if (callBackLogic._cbstate == DeviceState.DeviceTimeout)
+        if (arguments._cbstate == DeviceState.DeviceTimeout)
         {
             resetSDKStatus();
 
@@ -1075,15 +1071,15 @@ namespace GardaTia
         {
              // The sender reported is the current _deviceType, not the device that raised the
              // event.
-             myCallback(_deviceType, callBackLogic._cbstate, callBackLogic._cbdata, callBackLogic._cbcard, callBackLogic._cbemvCallback, callBackLogic._cbtransactionResultCode);
+             myCallback(_deviceType, arguments._cbstate, arguments._cbdata, arguments._cbcard, arguments._cbemvCallback, arguments._cbtransactionResultCode);
         }
         else if (myMFCCallback != null)
         {
             Parameters paramP = new Parameters();
             GCHandle dataHandle = new GCHandle(), cardHandle = new GCHandle(), emvHandle = new GCHandle();
             paramP.sender = (int)_deviceType;
-            paramP.state = (int)callBackLogic._cbstate;
-            byte[] data = callBackLogic._cbdata;
+            paramP.state = (int)arguments._cbstate;
+            byte[] data = arguments._cbdata;
 
             if (data != null && data.Length > 0)
             {
@@ -1099,11 +1095,11 @@ namespace GardaTia
                 paramP.dataSize = 0;
             }
 
-            if (callBackLogic._cbcard != null)
+            if (arguments._cbcard != null)
             {
                 // Card and EMV objects are passed as GCHandle pointers, not pinned memory; the
                 // native side gets an opaque handle.
-                cardHandle = GCHandle.Alloc(callBackLogic._cbcard);
+                cardHandle = GCHandle.Alloc(arguments._cbcard);
                 paramP.card = GCHandle.ToIntPtr(cardHandle);
             }
             else
@@ -1111,9 +1107,9 @@ namespace GardaTia
                 paramP.card = IntPtr.Zero;
             }
 
-            if (callBackLogic._cbemvCallback != null)
+            if (arguments._cbemvCallback != null)
             {
-                emvHandle = GCHandle.Alloc(callBackLogic._cbemvCallback);
+                emvHandle = GCHandle.Alloc(arguments._cbemvCallback);
                 paramP.emvCallback = GCHandle.ToIntPtr(emvHandle);
             }
             else
@@ -1121,7 +1117,7 @@ namespace GardaTia
                 paramP.emvCallback = IntPtr.Zero;
             }
 
-            paramP.transactionResultCode = (int)callBackLogic._cbtransactionResultCode;
+            paramP.transactionResultCode = (int)arguments._cbtransactionResultCode;
 
             myMFCCallback(paramP);
             if (dataHandle.IsAllocated) dataHandle.Free();
@@ -1780,7 +1776,7 @@ namespace GardaTia
                 byte[] keytype = new byte[data[indexKeytype]];
                 Array.Copy(data, indexKeytype + 2, keytype, 0, keytype.Length);
                 // Only the first byte of the key-type field is kept.
-                info.keyType = (byte)keytype[0];
+                info.keyType = keytype[0];
             }
 
         }
@@ -3000,13 +2996,11 @@ namespace GardaTia
         /// </summary>
         public String asciiToHex(String strAscii)
         {
-            char[] ss = strAscii.ToCharArray();
             string ret = "";
-            foreach (char c in ss)
+            foreach (char c in strAscii)
             {
 
-                int tmp = Convert.ToInt32(c);
-                ret += string.Format("{0:X2}", tmp);
+                ret += string.Format("{0:X2}", Convert.ToInt32(c));
             }
             return ret;
         }
