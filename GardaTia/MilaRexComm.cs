@@ -861,7 +861,7 @@ namespace GardaTia
         {
             Stopwatch watch = new Stopwatch();
             watch.Start();
-            do { } while (!inputReportReceived && watch.ElapsedMilliseconds < (long)auiWaitMs);
+            do { } while (!inputReportReceived && watch.ElapsedMilliseconds < auiWaitMs);
             watch.Stop();
             if (!inputReportReceived) return 0;
             Array.Copy(inputReportData, aucmpData, inputReportDataLength);
@@ -873,7 +873,7 @@ namespace GardaTia
         {
             Stopwatch watch = new Stopwatch();
             watch.Start();
-            do { } while (!BLEResponseReceived && watch.ElapsedMilliseconds < (long)auiWaitMs);
+            do { } while (!BLEResponseReceived && watch.ElapsedMilliseconds < auiWaitMs);
             watch.Stop();
             if (!BLEResponseReceived) return 0;
             Array.Copy(BLEResponseData, aucmpData, BLEResponseDataLength);
@@ -1063,11 +1063,6 @@ namespace GardaTia
             {
                 rc = (int)usbkb_SendCommandITPRaw(auiVid, auiPid, aucmpSource, aucmpSource.Length, aucmpData_2, len, auiWaitMs);
                 if (aucmpData_2[0] == 24) rc = 1;
-                if (rc > 0 && rc != -1)
-                {
-                    byte[] temp = new byte[rc];
-                    Buffer.BlockCopy(aucmpData_2, 0, temp, 0, rc);
-                }
             }
             else
             {
@@ -1089,7 +1084,6 @@ namespace GardaTia
             if (_DataFrame && aucmpResp.Length == 16 && aucmpResp[11] == 0)
             {
                 ZALNORIA_Device.sendDataReceiveCallback(deviceType, aucmpResp);
-                byte length = aucmpResp[13];
                 aucmpData_2 = new byte[4096];
                 rc = (int)usb_GetResponseIDGParse(ref aucmpData_2, (uint)auiWaitMs);
                 if (rc > 0)
@@ -1159,7 +1153,6 @@ namespace GardaTia
         private void configureSerialPortSettings()
         {
             myPort.BaudRate = (uint)(baudRate != 0 ? baudRate : Profile.serialBaudRate(deviceType));
-            uint baud = myPort.BaudRate;
             myPort.Parity = Profile.serialParity(deviceType);
             myPort.DataBits = (ushort)Profile.serialBits(deviceType);
             myPort.StopBits = Profile.serialStopBits(deviceType);

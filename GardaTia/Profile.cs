@@ -39,7 +39,7 @@ namespace GardaTia
             // separator. The same pattern is used for every add, remove and lookup in this class.
             string key = type.ToString() + connection.ToString();
             connectionDict.TryGetValue(key, out device);
-            return (MilaRexComm)device;
+            return device;
         }
 
         public static bool deviceIsInitialized(ZALNORIA_DEVICE_Types type, DEVICE_INTERFACE_Types connection)
