@@ -15,7 +15,7 @@ namespace KioskIII_ctls
             Assembly assembly = typeof(MilaRex_ctls).GetTypeInfo().Assembly;
             string programName = assembly.FullName.Split(',')[0];
             string releaseDate = assembly.GetCustomAttribute<AssemblyFileVersionAttribute>().Version;
-            return string.Format((string)("{0}, Version {1}\r\n"), programName, releaseDate);
+            return string.Format("{0}, Version {1}\r\n", programName, releaseDate);
         }
 
 
@@ -286,7 +286,7 @@ namespace KioskIII_ctls
 
             byte[] rsp = new byte[1] { 0x00 };
             byte[] req = new byte[1] { 0x00 };
-            req = GardaTia.Common.vivoP2Command(0x04,0x02,GardaTia.Common.getByteArray(GardaTia.Common.getHexStringFromBytes(tlv)));
+            req = GardaTia.Common.vivoP2Command(0x04,0x02,tlv);
 			if (req.Length < 2)
 			{
 				return RETURN_CODE.STRUCTURED_PACKET_SIZE_ERROR;
@@ -325,7 +325,7 @@ namespace KioskIII_ctls
 			byte[] rsp = new byte[1] { 0x00 };
 			byte[] req = new byte[1] { 0x00 };
 
-			req = GardaTia.Common.vivoP2Command(0x04, 0x03, GardaTia.Common.getByteArray(GardaTia.Common.getHexStringFromBytes(tlv)));
+			req = GardaTia.Common.vivoP2Command(0x04, 0x03, tlv);
 			if (req.Length < 2)
 			{
 				return RETURN_CODE.STRUCTURED_PACKET_SIZE_ERROR;
@@ -651,7 +651,7 @@ namespace KioskIII_ctls
 			{
 				return rt;
 			}
-			byte[] key1 = new byte[1000];
+			byte[] entries = new byte[1000];
 			int Ptr=0;
 			// The RID list is packed 5 bytes per RID; each RID is queried for its key indexes in
 			// turn.
@@ -671,18 +671,18 @@ namespace KioskIII_ctls
 				// 1000-byte buffer holds up to 166 entries.
 				for (int j=0;j<indexes.Length;j++)
 				{
-					key1[Ptr++] = key[0];
-					key1[Ptr++] = key[1];
-					key1[Ptr++] = key[2];
-					key1[Ptr++] = key[3];
-					key1[Ptr++] = key[4];
-					key1[Ptr++] = indexes[j];
+					entries[Ptr++] = key[0];
+					entries[Ptr++] = key[1];
+					entries[Ptr++] = key[2];
+					entries[Ptr++] = key[3];
+					entries[Ptr++] = key[4];
+					entries[Ptr++] = indexes[j];
 				}
 			}
 			keys = new byte[Ptr];
 			for (var i=0;i<keys.Length;i++)
 			{
-				keys[i] = key1[i];
+				keys[i] = entries[i];
 			}
 
 			return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
@@ -801,7 +801,7 @@ namespace KioskIII_ctls
 			}
 			// A reply starting with 0x06 is success. A 0x15 reply carries the error: in bytes 1
 			// and 2 for 3- or 6-byte replies, or added to 0xBB00 for 2-byte replies.
-			if (rsp[0] != (byte)0x06)
+			if (rsp[0] != 0x06)
 			{
 				if (rsp.Length == 3 || rsp.Length == 6)
 				{
@@ -864,14 +864,14 @@ namespace KioskIII_ctls
 			}
 			// One timestamp feeds both date and time, so they stay consistent: "20240315143005"
 			// gives 9A = "240315" and 9F21 = "143005".
-			string DateTime = System.DateTime.Now.ToString("yyyyMMddHHmmss");
+			string timestamp = System.DateTime.Now.ToString("yyyyMMddHHmmss");
 			if (!_tags.TryGetValue("9A",out tagValue))   // Transaction Date YYMMDD
 			{
-				_tags.Add("9A", DateTime.Substring(2, 6));
+				_tags.Add("9A", timestamp.Substring(2, 6));
 			}
 			if (!_tags.TryGetValue("9F21",out tagValue))   // Transaction Time HHMMSS
 			{
-				_tags.Add("9F21", DateTime.Substring(8, 6));
+				_tags.Add("9F21", timestamp.Substring(8, 6));
 			}
 			GardaTia.MilaRexComm Dev = GardaTia.Profile.getComm(GardaTia.ZALNORIA_Device.getDeviceType(),
 				GardaTia.ZALNORIA_Device.getConnectionType());
@@ -882,12 +882,12 @@ namespace KioskIII_ctls
                 if (Dev.burstMode)
                 {
                     GardaTia.ZALNORIA_Device.bypassCheck = true;
-                    GardaTia.ZALNORIA_Device.sharedController.device_setBurstMode((byte)0);
+                    GardaTia.ZALNORIA_Device.sharedController.device_setBurstMode(0);
                 }
                 if (Dev.autoPoll)
                 {
                     GardaTia.ZALNORIA_Device.bypassCheck = true;
-                    GardaTia.ZALNORIA_Device.sharedController.device_setPollMode((byte)1);
+                    GardaTia.ZALNORIA_Device.sharedController.device_setPollMode(1);
                 }
             }
 			GardaTia.MilaRexComm.possibleResponse();
