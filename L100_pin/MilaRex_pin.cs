@@ -53,7 +53,7 @@ namespace L100_pin
             byte[] commandData = new byte[1];
             // The timeout is given in seconds and the listener takes milliseconds, so 30 becomes
             // 30000.
-            MilaRexComm.setListenTimeout(timeout * 0x3e8);
+            MilaRexComm.setListenTimeout(timeout * 1000);
             MilaRexComm.waitForAdditionalData(false);
             ZALNORIA_Device._timeout = timeout;
             // The message length is written as a two-digit hex character count. It fits the
@@ -92,19 +92,19 @@ namespace L100_pin
                 return RETURN_CODE.PARAMETER_ERROR;
             if (minLen > maxLen)
                 return RETURN_CODE.PARAMETER_ERROR;
-            if (maxLen > 0x10)
+            if (maxLen > 16)
                 return RETURN_CODE.PARAMETER_ERROR;
             if (minLen < 1)
                 return RETURN_CODE.PARAMETER_ERROR;
-            MilaRexComm.setListenTimeout(timeout * 0x3e8);
+            MilaRexComm.setListenTimeout(timeout * 1000);
             MilaRexComm.waitForAdditionalData(false);
             ZALNORIA_Device._timeout = timeout;
             MilaRexComm.waitForAdditionalData(false);
             // The mask flag is sent as one byte: 01 hides the keyed digits and 00 shows them.
-            int num = maskInput ? 1 : 0;
+            int mask = maskInput ? 1 : 0;
             // The length bytes go maxLen first, then minLen, followed by the secure message chosen
             // by message and language.
-            commandData = Common.getByteArray("754622" + num.ToString("X2") + maxLen.ToString("X2") + minLen.ToString("X2") + pin_getSecureMessage(messageID, languageID));
+            commandData = Common.getByteArray("754622" + mask.ToString("X2") + maxLen.ToString("X2") + minLen.ToString("X2") + pin_getSecureMessage(messageID, languageID));
             if (commandData.Length < 2)
                 return RETURN_CODE.BUFFER_ERROR;
             RETURN_CODE code = MilaRexComm.sendCommand(commandData, ref responseData, true);
@@ -170,24 +170,24 @@ namespace L100_pin
         {
             // The frequency must be 200 to 20000 and the duration 16 to 65535. Both are written as
             // four hex digits.
-            if ((frequency < 200) || (frequency > 0x4e20))
+            if ((frequency < 200) || (frequency > 20000))
                 return RETURN_CODE.PARAMETER_ERROR;
-            if ((duration < 0x10) || (duration > 0xffff))
+            if ((duration < 16) || (duration > 0xffff))
                 return RETURN_CODE.PARAMETER_ERROR;
             byte[] responseData = new byte[1];
             byte[] commandData = new byte[1];
-            byte[] byteArray = Common.getByteArray(Common.stringToHexString(frequency.ToString("X4")));
-            byte[] buffer3 = Common.getByteArray(Common.stringToHexString(duration.ToString("X4")));
+            byte[] frequencyDigits = Common.getByteArray(Common.stringToHexString(frequency.ToString("X4")));
+            byte[] durationDigits = Common.getByteArray(Common.stringToHexString(duration.ToString("X4")));
             // Each value's four-digit encoding is reordered so that its third and fourth bytes
             // come before its first and second.
             commandData = new byte[] { 
-                0x75, 70, 1, 2, byteArray[2], byteArray[3], byteArray[0], byteArray[1], buffer3[2], buffer3[3], buffer3[0], buffer3[1]
+                0x75, 0x46, 1, 2, frequencyDigits[2], frequencyDigits[3], frequencyDigits[0], frequencyDigits[1], durationDigits[2], durationDigits[3], durationDigits[0], durationDigits[1]
              };
             if (commandData.Length < 2)
                 return RETURN_CODE.BUFFER_ERROR;
             // A preparatory command is sent first. If it fails, the beep command itself is never
             // sent.
-            RETURN_CODE code = MilaRexComm.sendCommand(new byte[] { 0x75, 70, 1, 1, 1 }, ref responseData, true);
+            RETURN_CODE code = MilaRexComm.sendCommand(new byte[] { 0x75, 0x46, 1, 1, 1 }, ref responseData, true);
             if (code != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 return code;
             code = MilaRexComm.sendCommand(commandData, ref responseData, true);
@@ -206,7 +206,7 @@ namespace L100_pin
         {
             byte[] responseData = new byte[1];
             byte[] commandData = new byte[1];
-            MilaRexComm.setListenTimeout(timeout * 0x3e8);
+            MilaRexComm.setListenTimeout(timeout * 1000);
             MilaRexComm.waitForAdditionalData(false);
             ZALNORIA_Device._timeout = timeout;
             // No response is awaited here. The key press is expected to arrive later as a pin pad
@@ -232,11 +232,11 @@ namespace L100_pin
                 return RETURN_CODE.PARAMETER_ERROR;
             if (minLen > maxLen)
                 return RETURN_CODE.PARAMETER_ERROR;
-            if (maxLen > 0x10)
+            if (maxLen > 16)
                 return RETURN_CODE.PARAMETER_ERROR;
             if (minLen < 1)
                 return RETURN_CODE.PARAMETER_ERROR;
-            MilaRexComm.setListenTimeout(timeout * 0x3e8);
+            MilaRexComm.setListenTimeout(timeout * 1000);
             MilaRexComm.waitForAdditionalData(false);
             ZALNORIA_Device._timeout = timeout;
             MilaRexComm.waitForAdditionalData(false);
